@@ -16,7 +16,7 @@ Environment.SetEnvironmentVariable("HOME", home);
 Directory.CreateDirectory(Path.Combine(home, "Documents"));
 string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Mount and Blade II Bannerlord", "Configs", "ModLogs", "AlneFen.log");
 if (File.Exists(log)) File.Delete(log);
-string[] modules = args.Length > 0 ? args : new[] { "VillageEnterprise", "AlneFen" };
+string[] modules = args.Length > 0 ? args : new[] { "VillageEnterprise", "MCMv5", "AlneFen" };
 int shown = 0;
 void PrintMessages() { foreach (InformationMessage m in Host.Messages.Skip(shown)) Console.WriteLine("  message: " + m.Information); shown = Host.Messages.Count; }
 

@@ -41,7 +41,7 @@ namespace AlneFen.Tests
         }
 
         public static string Module(string id) { return Path.Combine(Bin, "Modules", id, "SubModule.xml"); }
-        public static void LoadAll() { Host.LoadModules(Bin, Module("AlneFen"), Module("VillageEnterprise")); Host.ShowStartScreen(); }
+        public static void LoadAll() { Host.LoadModules(Bin, Module("AlneFen"), Module("MCMv5"), Module("VillageEnterprise")); Host.ShowStartScreen(); }
         public static string Log
         {
             get
