@@ -196,7 +196,10 @@ namespace StandIn
         public static string MenuTitle { get { return Campaign.Current.CurrentMenuContext?.MenuTitle?.ToString(); } }
         public static string MenuText { get { GameMenu menu = Campaign.Current.CurrentMenuContext?.GameMenu; return menu == null ? null : new TextObject(menu.Text).ToString(); } }
 
-        /// <summary>The current menu's options as the player sees them: each condition runs, hidden ones are left out.</summary>
+        /// <summary>
+        /// The current menu's options as the player sees them: each condition runs, hidden ones are
+        /// left out, and the registered text is read after it (so its variables are filled).
+        /// </summary>
         public static List<MenuOptionView> MenuOptions()
         {
             var views = new List<MenuOptionView>();
@@ -207,7 +210,7 @@ namespace StandIn
                 var initial = new TextObject(option.Text);
                 var args = new MenuCallbackArgs(context, initial);
                 if (option.Condition != null && !option.Condition(args)) continue;
-                views.Add(new MenuOptionView { Id = option.Id, Text = (ReferenceEquals(args.Text, initial) || args.Text == null ? initial : args.Text).ToString(), IsEnabled = args.IsEnabled, Tooltip = args.Tooltip?.ToString() });
+                views.Add(new MenuOptionView { Id = option.Id, Text = initial.ToString(), IsEnabled = args.IsEnabled, Tooltip = args.Tooltip?.ToString() });
             }
             return views;
         }
