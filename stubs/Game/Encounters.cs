@@ -351,7 +351,7 @@ namespace TaleWorlds.CampaignSystem.CampaignBehaviors
         bool game_menu_send_troops_hideout_on_condition(MenuCallbackArgs args)
         {
             args.optionLeaveType = GameMenuOption.LeaveType.Mission;
-            if (MobileParty.MainParty.MemberRoster.GetTroopRoster().Any(t => !t.Character.IsHero && t.Number > t.WoundedNumber)) return true;
+            if (MobileParty.MainParty.MemberRoster.TotalManCount > 1) return true;
             args.IsEnabled = false; args.Tooltip = new TextObject("You have no troops to send.");
             return true;
         }
