@@ -35,7 +35,8 @@ Host.StartCampaign(() =>
     var hideout = new Settlement("hideout_forest", "Forest hideout", new Vec2(15, 15), new Hideout(), looters);
     foreach (var (id, name, value) in new[] { ("grain", "Grain", 10), ("fish", "Fish", 12), ("cow", "Cow", 200), ("sheep", "Sheep", 100), ("hardwood", "Hardwood", 20), ("clay", "Clay", 15), ("flax", "Flax", 18), ("steppe_horse", "Steppe horse", 600), ("noble_horse", "Noble horse", 2500), ("iron", "Iron ore", 40), ("charcoal", "Charcoal", 30), ("sumpter_horse", "Sumpter horse", 300), ("charger", "Charger", 3000) })
         Host.Register(new ItemObject(id, name, value) { IsFood = id == "grain" || id == "fish", HasHorseComponent = id.Contains("horse") || id == "charger" });
-    town.ItemRoster.AddToCounts(new EquipmentElement(Host.Register(new ItemObject("bread", "Bread", 8) { IsFood = true })), 200);
+    var bread = new EquipmentElement(Host.Register(new ItemObject("bread", "Bread", 8) { IsFood = true }));
+    town.ItemRoster.AddToCounts(bread, 200); village.ItemRoster.AddToCounts(bread, 50);
     Host.Register(new CharacterObject("village_militia", "Village militia", 1));
     Host.Register(new CharacterObject("village_guard", "Village guard", 3));
     Host.CreateBanditParty("looters_forest", hideout, looters, Host.Register(new CharacterObject("looter", "Looter", 0)), 8);
@@ -48,12 +49,17 @@ foreach (MenuOptionView option in Host.MenuOptions()) Console.WriteLine("  optio
 foreach (string step in new[] { "village_enterprise_option", "buy_food", "choose_grain" })
     if (Host.MenuOptions().Any(o => o.Id == step)) Host.ChooseOption(step);
 Console.WriteLine(Host.MenuTitle + ": " + Host.MenuText);
+Host.ChooseOption("dradato_enterprise_controls");
+Host.ChooseOption("dradato_fund");
+Host.AnswerInquiry("3000");
+Console.WriteLine("Controls: " + Host.MenuText.Replace("\n", "\n  "));
 PrintMessages();
 
-for (int day = 1; day <= 3; day++)
+for (int day = 1; day <= 4; day++)
 {
     Host.AdvanceDays(1);
-    Console.WriteLine("Day " + day + ": your gold " + Hero.MainHero.Gold + ".");
+    var patrol = TaleWorlds.CampaignSystem.Party.MobileParty.All.FirstOrDefault(p => p.StringId.StartsWith("enterprise_patrol_"));
+    Console.WriteLine("Day " + day + ": your gold " + Hero.MainHero.Gold + "; patrol " + (patrol == null ? "none" : patrol.MemberRoster.TotalManCount + " men, " + patrol.DefaultBehavior + " " + patrol.TargetSettlement) + ".");
     PrintMessages();
 }
 Host.OpenMenu("village_enterprise_manage");

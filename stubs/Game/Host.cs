@@ -151,7 +151,11 @@ namespace StandIn
             CampaignVec2 target;
             switch (party.DefaultBehavior)
             {
-                case AiBehavior.GoToSettlement: case AiBehavior.GoToPoint: case AiBehavior.PatrolAroundPoint: target = party.TargetPosition; break;
+                case AiBehavior.GoToSettlement: case AiBehavior.GoToPoint: target = party.TargetPosition; break;
+                case AiBehavior.PatrolAroundPoint:
+                    // Circles the point three units out, a little further round each hour.
+                    double angle = Campaign.Current.Hours * 0.8; Vec2 center = party.TargetPosition.ToVec2();
+                    target = new CampaignVec2(new Vec2(center.X + 3 * (float)Math.Cos(angle), center.Y + 3 * (float)Math.Sin(angle))); break;
                 case AiBehavior.EngageParty: if (party.TargetParty == null) return; target = party.TargetParty.Position; break;
                 default: return;
             }
