@@ -14,8 +14,10 @@ string bin = AppContext.BaseDirectory;
 string home = Path.Combine(Path.GetTempPath(), "alnefen-example");
 Environment.SetEnvironmentVariable("HOME", home);
 Directory.CreateDirectory(Path.Combine(home, "Documents"));
-string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Mount and Blade II Bannerlord", "Configs", "ModLogs", "AlneFen.log");
-if (File.Exists(log)) File.Delete(log);
+// The add-on logs to AlneFen.log under the user's documents folder (Personal).
+string documents = Path.Combine(home, "Documents");
+string Log() => Directory.GetFiles(documents, "AlneFen.log", SearchOption.AllDirectories).FirstOrDefault();
+if (Log() != null) File.Delete(Log());
 string[] modules = args.Length > 0 ? args : new[] { "VillageEnterprise", "MCMv5", "AlneFen" };
 int shown = 0;
 void PrintMessages() { foreach (InformationMessage m in Host.Messages.Skip(shown)) Console.WriteLine("  message: " + m.Information); shown = Host.Messages.Count; }
@@ -67,5 +69,6 @@ Console.WriteLine(Host.MenuTitle + ": " + Host.MenuText);
 foreach (MenuOptionView option in Host.MenuOptions()) Console.WriteLine("  option " + option);
 
 Host.UnloadModules();
+string log = Log();
 Console.WriteLine("Log (" + log + "):");
-if (File.Exists(log)) foreach (string line in File.ReadAllLines(log)) Console.WriteLine("  " + line);
+if (log != null) foreach (string line in File.ReadAllLines(log)) Console.WriteLine("  " + line);

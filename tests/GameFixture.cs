@@ -46,8 +46,8 @@ namespace AlneFen.Tests
         {
             get
             {
-                string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Mount and Blade II Bannerlord", "Configs", "ModLogs", "AlneFen.log");
-                return File.Exists(path) ? File.ReadAllText(path) : "";
+                string path = Directory.GetFiles(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "AlneFen.log", SearchOption.AllDirectories).FirstOrDefault();
+                return path == null ? "" : File.ReadAllText(path);
             }
         }
     }

@@ -60,6 +60,19 @@ namespace AlneFen.Tests
         }
 
         [Fact]
+        public void ThePatrolHuntsWeakBanditsNearItsVillage()
+        {
+            World w = World.Start();
+            MobileParty patrol = Patrolled(w).PatrolParty;
+            MobileParty roamers = MobileParty.CreateParty("roamers", new TaleWorlds.CampaignSystem.Party.PartyComponents.BanditPartyComponent(w.Hideout, false));
+            roamers.ActualClan = w.Looters; roamers.MemberRoster.AddToCounts(w.Looter, 3); roamers.Position = new CampaignVec2(new TaleWorlds.Library.Vec2(6, 8));
+            Host.AdvanceHours(3);
+            Assert.Equal((AiBehavior.EngageParty, roamers), (patrol.DefaultBehavior, patrol.TargetParty));
+            Host.AdvanceHours(3);
+            Assert.Equal(0, roamers.Party.NumberOfHealthyMembers);
+        }
+
+        [Fact]
         public void TheDependencysRoutinesKeepOtherPatrolsAndRefundPlayerUpkeep()
         {
             World w = World.Start();
