@@ -62,7 +62,6 @@ namespace TaleWorlds.CampaignSystem
         readonly double _hours;
         CampaignTime(double hours) { _hours = hours; }
         public static CampaignTime Now { get { return new CampaignTime(Campaign.Current?.Hours ?? 0); } }
-        public static CampaignTime Hours(double hours) { return new CampaignTime(hours); }
         public static CampaignTime Days(double days) { return new CampaignTime(days * 24); }
         public static CampaignTime operator +(CampaignTime a, CampaignTime b) { return new CampaignTime(a._hours + b._hours); }
         public double ToHours { get { return _hours; } }
@@ -194,7 +193,6 @@ namespace TaleWorlds.CampaignSystem
     {
         protected readonly List<KeyValuePair<object, TDelegate>> Listeners = new List<KeyValuePair<object, TDelegate>>();
         public void AddNonSerializedListener(object owner, TDelegate action) { Listeners.Add(new KeyValuePair<object, TDelegate>(owner, action)); }
-        public void ClearListeners(object owner) { Listeners.RemoveAll(l => l.Key == owner); }
         protected IEnumerable<TDelegate> Each() { return Listeners.Select(l => l.Value).ToList(); }
     }
     public sealed class MbEvent : MbEventBase<Action> { public void Invoke() { foreach (var a in Each()) a(); } }

@@ -42,7 +42,6 @@ namespace StandIn
         /// <summary>How far a party walks in one campaign hour.</summary>
         public const float Speed = 5f;
         static readonly List<MBSubModuleBase> Modules = new List<MBSubModuleBase>();
-        public static IReadOnlyList<MBSubModuleBase> LoadedModules { get { return Modules; } }
         public static InventoryLogic InventoryScreen { get; internal set; }
         public static MobileParty PartyScreen { get; internal set; }
         public static List<InformationMessage> Messages { get { return InformationManager.Shown; } }

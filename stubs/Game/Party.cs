@@ -45,7 +45,6 @@ namespace TaleWorlds.CampaignSystem.Party
         }
 
         public string StringId { get; }
-        public TextObject Name { get { return new TextObject(PartyComponent?.Name ?? StringId); } }
         public bool IsActive { get; internal set; }
         public bool IsDisbanding { get; set; }
         public bool IsTransitionInProgress { get; set; }
@@ -135,7 +134,6 @@ namespace TaleWorlds.CampaignSystem.Party
     {
         public MobileParty MobileParty { get; private set; }
         public virtual Hero PartyOwner { get { return null; } }
-        public virtual string Name { get { return null; } }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Initialize(MobileParty party) { MobileParty = party; OnInitialize(); }
         protected virtual void OnInitialize() { }

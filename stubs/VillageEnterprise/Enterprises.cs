@@ -147,7 +147,6 @@ namespace VillageEnterprise
         public EnterpriseCourierComponent(string villageId, Hero owner) { VillageId = villageId; _owner = owner; }
         public string VillageId { get; }
         public override Hero PartyOwner { get { return _owner; } }
-        public override string Name { get { return "Enterprise courier of " + VillageId; } }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetOwner(Hero owner) { _owner = owner; }
     }
@@ -158,7 +157,6 @@ namespace VillageEnterprise
         public EnterprisePatrolComponent(string villageId, string ownerHeroId) { VillageId = villageId; _ownerHeroId = ownerHeroId; }
         public string VillageId { get; }
         public override Hero PartyOwner { get { return Hero.Find(_ownerHeroId); } }
-        public override string Name { get { return "Enterprise patrol of " + VillageId; } }
     }
 
     /// <summary>The enterprise's own patrol: a few men of the level's troop that guard the village.</summary>
