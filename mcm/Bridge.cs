@@ -22,8 +22,9 @@ namespace DRADATO.VillageEnterprisePatch.Mcm
         {
             Unregister();
             Values.Clear();
-            SettingsBuilder builder = BaseSettingsBuilder.Create("DRADATO_VillageEnterprisePatch", "[DRADATO] Village Enterprise Patch")
-                .CreateGroup("Patrols", group => group
+            // The library answers null when it cannot build settings; Policy then keeps its defaults.
+            ISettingsBuilder builder = BaseSettingsBuilder.Create("DRADATO_VillageEnterprisePatch", "[DRADATO] Village Enterprise Patch")
+                ?.CreateGroup("Patrols", group => group
                     .AddInteger("FreePatrolTroops", "Free patrol troops", 0, 500, Ref("FreePatrolTroops", 50), p => p.SetHintText("Troops of each patrol that draw no wage."))
                     .AddFloatingInteger("DailyWageMultiplier", "Daily wage multiplier", 0f, 5f, Ref("DailyWageMultiplier", 0.5f), p => p.SetHintText("Scales the native wage of the paid troops.")));
             foreach (IGrouping<string, ProductChoice> products in Products.Choices.GroupBy(c => c.Group))

@@ -1,5 +1,8 @@
 // Job 1 (activation) and job 2 (campaign start), through the host part.
+using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using DRADATO.VillageEnterprisePatch;
 using HarmonyLib;
 using StandIn;
@@ -17,6 +20,16 @@ namespace AlneFen.Tests
         public ActivationTests(GameFixture fixture) { _fixture = fixture; }
         const string Owner = "dradato.villageenterpriseresourcepatch";
         static int OwnPatches() { return Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Contains(Owner)); }
+        /// <summary>The methods a patch class targets, as Harmony finds them; none when its Prepare declines.</summary>
+        static IEnumerable<MethodBase> Targets(Type patch)
+        {
+            MethodInfo prepare = AccessTools.Method(patch, "Prepare"), many = AccessTools.Method(patch, "TargetMethods"), one = AccessTools.Method(patch, "TargetMethod");
+            if (prepare != null && !(bool)prepare.Invoke(null, null)) return Enumerable.Empty<MethodBase>();
+            if (many != null) return (IEnumerable<MethodBase>)many.Invoke(null, null);
+            if (one != null) return new[] { (MethodBase)one.Invoke(null, null) };
+            HarmonyMethod info = ((HarmonyPatch)patch.GetCustomAttributes(typeof(HarmonyPatch), false)[0]).info;
+            return new[] { AccessTools.Method(info.declaringType, info.methodName) };
+        }
 
         [Fact]
         public void WithoutTheEnterpriseAddOnItStaysInactive()
@@ -36,9 +49,13 @@ namespace AlneFen.Tests
             InformationMessage message = Assert.Single(Host.Messages);
             Assert.Equal("[DRADATO] Village Enterprise Patch loaded: products, stockpiling and patrol management available.", message.Information);
             Assert.Equal(Colors.Green.Green, message.Color.Green);
+            foreach (Type patch in typeof(SubModule).Assembly.GetTypes().Where(t => t.GetCustomAttributes(typeof(HarmonyPatch), false).Length > 0))
+                foreach (MethodBase target in Targets(patch))
+                {
+                    Patches info = Harmony.GetPatchInfo(target);
+                    Assert.True(info != null && info.Prefixes.Concat(info.Postfixes).Concat(info.Transpilers).Concat(info.Finalizers).Any(p => p.owner == Owner && p.PatchMethod.DeclaringType == patch), patch.Name + " left " + target + " unpatched");
+                }
             int patched = OwnPatches();
-            int classes = typeof(SubModule).Assembly.GetTypes().Count(t => t.GetCustomAttributes(typeof(HarmonyPatch), false).Length > 0);
-            Assert.True(patched >= classes - 1, patched + " methods patched for " + classes + " patch classes");
             Host.UnloadModules();
             Assert.Equal(0, OwnPatches());
             GameFixture.LoadAll();

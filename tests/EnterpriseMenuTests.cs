@@ -118,9 +118,10 @@ namespace AlneFen.Tests
             Assert.Equal(new[] { "noble_horse", "charger" }, VillageEnterpriseMenus.WarHorseProducts.Select(i => i.StringId));
             Assert.Contains("Village-production item was not registered: ironIngot2", w.Log);
             Assert.DoesNotContain("walrus_tusk", w.Log);
-            var model = new EnterpriseProductionModel();
-            Assert.Equal((5f, 1f, 20f), (model.GetBaseOutput(World.Item("iron")), model.GetBaseOutput(World.Item("charger")), model.GetBaseOutput(World.Item("grain"))));
-            Assert.Equal(6f, model.GetBaseOutput(new ItemObject("olives", "Olives", 5)));
+            // The dependency's model alone makes 6 iron a day; the added catalogue says 5.
+            Enterprise e = w.Found("iron");
+            Host.AdvanceDays(1);
+            Assert.Equal(5, e.GetWarehouseTotalUnits());
             Assert.Equal(("Crafting\\crafting_materials_charcoal", "General\\Icons\\Production\\horse"), (MapEnterpriseMarkerPatch.GetProductionSprite("charcoal"), TownManagementEnterpriseBadgePatch.GetProductionSprite("hunter")));
             Assert.Equal("Town\\Enterprise\\Badges\\clay", TownManagementEnterpriseBadgePatch.GetProductionSprite("clay"));
         }

@@ -1,9 +1,11 @@
 // Jobs 13 (patrol hideout clearing), 14 (the player's simulated assault) and 15 (banner quests).
 using System.Linq;
+using System.Reflection;
 using DRADATO.VillageEnterprisePatch;
 using StandIn;
 using StoryMode.Quests.FirstPhase;
 using TaleWorlds.CampaignSystem;
+using TaleWorlds.CampaignSystem.CampaignBehaviors;
 using TaleWorlds.CampaignSystem.Encounters;
 using TaleWorlds.CampaignSystem.MapEvents;
 using TaleWorlds.CampaignSystem.Party;
@@ -144,14 +146,16 @@ namespace AlneFen.Tests
         }
 
         [Fact]
-        public void TheNativeSendTroopsBattleIsNotAPlayerSimulation()
+        public void TheGamesOwnSendTroopsWinLeavesTheBannerQuestOpen()
         {
             World w = World.Start();
             var quest = new IstianasBannerPieceQuest(w.Hideout);
             AtHideout(w);
-            MapEvent battle = HideoutEventComponent.CreateHideoutEvent(PartyBase.MainParty, w.Hideout.Party, true).MapEvent;
-            Assert.False(QuestAssault.IsCompletedPlayerSimulation(battle));
-            Assert.False(QuestAssault.HasPendingNativeVictory(quest, w.Hideout));
+            // The add-on replaces the native option, so its consequence is reached directly.
+            typeof(HideoutCampaignBehavior).GetMethod("game_menu_encounter_send_troops_on_consequence", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new HideoutCampaignBehavior(), new object[] { null });
+            Assert.Contains("Your troops won the battle.", w.Messages);
+            Assert.True(QuestAssault.HasPendingNativeVictory(quest, w.Hideout));
+            Assert.False(quest.IsFinalized);
             Assert.False(QuestAssault.IsCompletedPlayerSimulation(null));
         }
     }

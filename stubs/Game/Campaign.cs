@@ -100,15 +100,13 @@ namespace TaleWorlds.CampaignSystem
 
     public sealed class Clan : MBObjectBase, IFaction
     {
-        readonly HashSet<IFaction> _wars = new HashSet<IFaction>();
         public Clan(string id, string name, bool isBanditFaction = false) { StringId = id; Name = new TextObject(name); IsBanditFaction = isBanditFaction; }
         public static Clan PlayerClan { get { return Campaign.Current?.PlayerClan; } }
         public TextObject Name { get; }
         public bool IsBanditFaction { get; }
         public CampaignTime NotAttackableByPlayerUntilTime { get; set; }
-        /// <summary>Bandits are at war with every other faction; other clans only after DeclareWar.</summary>
-        public bool IsAtWarWith(IFaction other) { return other != null && other != this && (IsBanditFaction || other.IsBanditFaction || _wars.Contains(other)); }
-        public void DeclareWar(Clan other) { _wars.Add(other); other._wars.Add(this); }
+        /// <summary>Bandits are at war with every other faction; other clans are at peace.</summary>
+        public bool IsAtWarWith(IFaction other) { return other != null && other != this && (IsBanditFaction || other.IsBanditFaction); }
     }
 
     public sealed class Hero : MBObjectBase
@@ -241,7 +239,7 @@ namespace TaleWorlds.CampaignSystem
         public void AddGameMenuOption(string menuId, string optionId, string optionText, GameMenuOption.OnConditionDelegate condition, GameMenuOption.OnConsequenceDelegate consequence, bool isLeave = false, int index = -1, bool isRepeatable = false)
         {
             var options = Campaign.Current.Menu(menuId).Options;
-            var option = new GameMenuOption(optionId, optionText, condition, consequence, isLeave);
+            var option = new GameMenuOption(optionId, optionText, condition, consequence);
             if (index < 0 || index >= options.Count) options.Add(option); else options.Insert(index, option);
         }
 

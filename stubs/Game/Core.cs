@@ -164,8 +164,7 @@ namespace TaleWorlds.Library
     public static class Debug
     {
         public enum DebugColor { White, Red, Green, Yellow }
-        public static readonly List<string> Printed = new List<string>();
-        public static void Print(string message, int logLevel = 0, DebugColor color = DebugColor.White, ulong debugFilter = 17592186044416UL) { Printed.Add(message); }
+        public static void Print(string message, int logLevel = 0, DebugColor color = DebugColor.White, ulong debugFilter = 17592186044416UL) { }
     }
 }
 

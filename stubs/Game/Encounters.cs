@@ -50,11 +50,12 @@ namespace TaleWorlds.CampaignSystem.Encounters
             if (Current?._settlement?.IsHideout == true && MobileParty.MainParty?.CurrentSettlement == Current._settlement) LeaveSettlementAction.ApplyForParty(MobileParty.MainParty);
             Current = null;
         }
-        /// <summary>The player's battle against the encountered party: at a hideout, a hideout battle.</summary>
+        /// <summary>The player's battle against the encountered party: at a hideout, a hideout battle, the send-troops kind when ForceHideoutSendTroops asks for it (the request is used up).</summary>
         public static MapEvent StartBattle()
         {
             Settlement hideout = EncounterSettlement?.IsHideout == true ? EncounterSettlement : null;
-            Battle = hideout != null ? HideoutEventComponent.CreateHideoutEvent(PartyBase.MainParty, hideout.Party, false).MapEvent : new MapEvent(PartyBase.MainParty, EncounteredParty, null);
+            Battle = hideout != null ? HideoutEventComponent.CreateHideoutEvent(PartyBase.MainParty, hideout.Party, Current.ForceHideoutSendTroops).MapEvent : new MapEvent(PartyBase.MainParty, EncounteredParty, null);
+            Current.ForceHideoutSendTroops = false;
             return Battle;
         }
     }
@@ -214,7 +215,7 @@ namespace TaleWorlds.CampaignSystem.GameMenus
 
     public sealed class GameMenu
     {
-        public enum MenuOverlayType { None, SettlementWithBoth, Encounter }
+        public enum MenuOverlayType { None }
         internal GameMenu(string id) { StringId = id; }
         public string StringId { get; }
         internal string Text = "";
@@ -232,13 +233,12 @@ namespace TaleWorlds.CampaignSystem.GameMenus
     {
         public delegate bool OnConditionDelegate(MenuCallbackArgs args);
         public delegate void OnConsequenceDelegate(MenuCallbackArgs args);
-        public enum LeaveType { Default, Manage, Leave, Mission, Submenu, Trade, HostileAction }
-        internal GameMenuOption(string id, string text, OnConditionDelegate condition, OnConsequenceDelegate consequence, bool isLeave)
-        { Id = id; Text = text; Condition = condition; Consequence = consequence; IsLeave = isLeave; }
+        public enum LeaveType { Default, Manage, Leave, Mission, HostileAction }
+        internal GameMenuOption(string id, string text, OnConditionDelegate condition, OnConsequenceDelegate consequence)
+        { Id = id; Text = text; Condition = condition; Consequence = consequence; }
         public readonly string Id, Text;
         public readonly OnConditionDelegate Condition;
         public readonly OnConsequenceDelegate Consequence;
-        public readonly bool IsLeave;
     }
 }
 
@@ -358,8 +358,8 @@ namespace TaleWorlds.CampaignSystem.CampaignBehaviors
         void game_menu_encounter_send_troops_on_consequence(MenuCallbackArgs args)
         {
             PlayerEncounter.Current.ForceHideoutSendTroops = true;
-            MapEvent battle = HideoutEventComponent.CreateHideoutEvent(PartyBase.MainParty, PlayerEncounter.EncounterSettlement.Party, true).MapEvent;
-            PlayerEncounter.Battle = battle;
+            MapEvent battle = PlayerEncounter.StartBattle();
+            battle.IsPlayerSimulation = true;
             Helpers.MenuHelper.Resolve(battle);
         }
     }
@@ -454,7 +454,7 @@ namespace StoryMode.Quests.FirstPhase
     /// </summary>
     public abstract class BannerPieceQuestBase : QuestBase
     {
-        protected enum HideoutBattleEndState { None, Retreated, Defeated, Victory }
+        protected enum HideoutBattleEndState { None, Defeated, Victory }
         protected Settlement _hideout;
         protected HideoutBattleEndState _hideoutBattleEndState;
         protected BannerPieceQuestBase(string id, Settlement hideout) : base(id) { _hideout = hideout; AddTrackedObject(hideout); }

@@ -83,14 +83,13 @@ namespace TaleWorlds.CampaignSystem.Party
         public int PartyTradeGold { get; set; }
         public bool ForceAiNoPathMode { get; set; }
         public float Morale { get; set; } = 50;
-        public int PathRecalculations { get; private set; }
 
         public void SetMoveModeHold() { DefaultBehavior = AiBehavior.None; TargetSettlement = null; TargetParty = null; }
         public void SetMoveGoToPoint(CampaignVec2 point, NavigationType navigationType) { DefaultBehavior = AiBehavior.GoToPoint; TargetPosition = point; TargetSettlement = null; TargetParty = null; }
         public void SetMoveGoToSettlement(Settlement settlement, NavigationType navigationType, bool isTargetingThePort = false) { DefaultBehavior = AiBehavior.GoToSettlement; TargetSettlement = settlement; TargetParty = null; TargetPosition = settlement.GatePosition; }
         public void SetMoveEngageParty(MobileParty party, NavigationType navigationType) { DefaultBehavior = AiBehavior.EngageParty; TargetParty = party; TargetSettlement = null; }
         public void SetMovePatrolAroundSettlement(Settlement settlement, NavigationType navigationType, bool isTargetingPort) { DefaultBehavior = AiBehavior.PatrolAroundPoint; TargetSettlement = settlement; TargetParty = null; TargetPosition = settlement.GatePosition; }
-        public void RecalculateLongTermPath() { PathRecalculations++; }
+        public void RecalculateLongTermPath() { }
 
         public void InitializeMobilePartyAtPosition(TroopRoster memberRoster, TroopRoster prisonerRoster, CampaignVec2 position)
         {
@@ -206,7 +205,6 @@ namespace TaleWorlds.CampaignSystem.Roster
     public sealed class ItemRoster : IEnumerable<ItemRosterElement>
     {
         readonly List<ItemRosterElement> _items = new List<ItemRosterElement>();
-        public int Count { get { return _items.Count; } }
         public int TotalFood { get { return _items.Where(i => i.EquipmentElement.Item?.IsFood == true).Sum(i => i.Amount); } }
         public int GetItemNumber(ItemObject item) { return _items.Where(i => i.EquipmentElement.Item == item).Sum(i => i.Amount); }
         public int FindIndexOfElement(EquipmentElement element) { return _items.FindIndex(i => i.EquipmentElement.Equals(element)); }

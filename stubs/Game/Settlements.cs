@@ -31,7 +31,7 @@ namespace TaleWorlds.CampaignSystem.Settlements
 
     public sealed class Village : SettlementComponent
     {
-        public enum VillageStates { Normal, BeingRaided, Looted }
+        public enum VillageStates { Normal }
         public Village(Settlement tradeBound) { TradeBound = tradeBound; }
         public Settlement TradeBound { get; set; }
         public VillageStates VillageState { get; set; }

@@ -33,41 +33,53 @@ namespace MCM.Abstractions.FluentBuilder
 {
     public sealed class SettingsProperty
     {
-        internal SettingsProperty(string group, string id, string name, IRef reference, decimal min, decimal max) { Group = group; Id = id; Name = name; Ref = reference; Min = min; Max = max; }
+        internal SettingsProperty(string group, string id, IRef reference, decimal min, decimal max) { Group = group; Id = id; Ref = reference; Min = min; Max = max; }
         public string Group { get; }
         public string Id { get; }
-        public string Name { get; }
         public IRef Ref { get; }
         public decimal Min { get; }
         public decimal Max { get; }
-        public string HintText { get; private set; }
-        public SettingsProperty SetHintText(string hintText) { HintText = hintText; return this; }
+        // No screen shows the hint here, so it is not kept.
+        public SettingsProperty SetHintText(string hintText) { return this; }
     }
 
     public static class BaseSettingsBuilder
     {
-        public static SettingsBuilder Create(string id, string displayName) { return new SettingsBuilder(id, displayName); }
+        public static ISettingsBuilder Create(string id, string displayName) { return new SettingsBuilder(displayName); }
     }
 
-    public sealed class SettingsBuilder
+    public interface ISettingsBuilder
     {
-        readonly string _id, _displayName;
-        readonly List<SettingsProperty> _properties = new List<SettingsProperty>();
-        internal SettingsBuilder(string id, string displayName) { _id = id; _displayName = displayName; }
-        public SettingsBuilder CreateGroup(string name, Action<SettingsPropertyGroupBuilder> builder) { builder(new SettingsPropertyGroupBuilder(name, _properties)); return this; }
-        public FluentGlobalSettings BuildAsGlobal() { return new FluentGlobalSettings(_id, _displayName, _properties); }
+        ISettingsBuilder CreateGroup(string name, Action<ISettingsPropertyGroupBuilder> builder);
+        FluentGlobalSettings BuildAsGlobal();
     }
 
-    public sealed class SettingsPropertyGroupBuilder
+    public interface ISettingsPropertyGroupBuilder
+    {
+        ISettingsPropertyGroupBuilder AddBool(string id, string name, IRef @ref, Action<SettingsProperty> builder);
+        ISettingsPropertyGroupBuilder AddInteger(string id, string name, int minValue, int maxValue, IRef @ref, Action<SettingsProperty> builder);
+        ISettingsPropertyGroupBuilder AddFloatingInteger(string id, string name, float minValue, float maxValue, IRef @ref, Action<SettingsProperty> builder);
+    }
+
+    sealed class SettingsBuilder : ISettingsBuilder
+    {
+        readonly string _displayName;
+        readonly List<SettingsProperty> _properties = new List<SettingsProperty>();
+        internal SettingsBuilder(string displayName) { _displayName = displayName; }
+        public ISettingsBuilder CreateGroup(string name, Action<ISettingsPropertyGroupBuilder> builder) { builder(new SettingsPropertyGroupBuilder(name, _properties)); return this; }
+        public FluentGlobalSettings BuildAsGlobal() { return new FluentGlobalSettings(_displayName, _properties); }
+    }
+
+    sealed class SettingsPropertyGroupBuilder : ISettingsPropertyGroupBuilder
     {
         readonly string _name; readonly List<SettingsProperty> _properties;
         internal SettingsPropertyGroupBuilder(string name, List<SettingsProperty> properties) { _name = name; _properties = properties; }
-        public SettingsPropertyGroupBuilder AddBool(string id, string name, IRef @ref, Action<SettingsProperty> builder) { return Add(id, name, @ref, 0, 1, builder); }
-        public SettingsPropertyGroupBuilder AddInteger(string id, string name, int minValue, int maxValue, IRef @ref, Action<SettingsProperty> builder) { return Add(id, name, @ref, minValue, maxValue, builder); }
-        public SettingsPropertyGroupBuilder AddFloatingInteger(string id, string name, float minValue, float maxValue, IRef @ref, Action<SettingsProperty> builder) { return Add(id, name, @ref, (decimal)minValue, (decimal)maxValue, builder); }
-        SettingsPropertyGroupBuilder Add(string id, string name, IRef reference, decimal min, decimal max, Action<SettingsProperty> builder)
+        public ISettingsPropertyGroupBuilder AddBool(string id, string name, IRef @ref, Action<SettingsProperty> builder) { return Add(id, @ref, 0, 1, builder); }
+        public ISettingsPropertyGroupBuilder AddInteger(string id, string name, int minValue, int maxValue, IRef @ref, Action<SettingsProperty> builder) { return Add(id, @ref, minValue, maxValue, builder); }
+        public ISettingsPropertyGroupBuilder AddFloatingInteger(string id, string name, float minValue, float maxValue, IRef @ref, Action<SettingsProperty> builder) { return Add(id, @ref, (decimal)minValue, (decimal)maxValue, builder); }
+        ISettingsPropertyGroupBuilder Add(string id, IRef reference, decimal min, decimal max, Action<SettingsProperty> builder)
         {
-            var property = new SettingsProperty(_name, id, name, reference, min, max);
+            var property = new SettingsProperty(_name, id, reference, min, max);
             builder?.Invoke(property);
             _properties.Add(property);
             return this;
@@ -82,9 +94,8 @@ namespace MCM.Abstractions.Base.Global
     public sealed class FluentGlobalSettings
     {
         static readonly List<FluentGlobalSettings> Active = new List<FluentGlobalSettings>();
-        internal FluentGlobalSettings(string id, string displayName, List<SettingsProperty> properties) { Id = id; DisplayName = displayName; Properties = properties; }
+        internal FluentGlobalSettings(string displayName, List<SettingsProperty> properties) { DisplayName = displayName; Properties = properties; }
         public static IReadOnlyList<FluentGlobalSettings> Registered { get { return Active; } }
-        public string Id { get; }
         public string DisplayName { get; }
         public IReadOnlyList<SettingsProperty> Properties { get; }
         public void Register() { if (!Active.Contains(this)) Active.Add(this); }

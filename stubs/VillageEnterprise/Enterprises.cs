@@ -144,8 +144,7 @@ namespace VillageEnterprise
     public sealed class EnterpriseCourierComponent : PartyComponent
     {
         Hero _owner;
-        public EnterpriseCourierComponent(string villageId, Hero owner) { VillageId = villageId; _owner = owner; }
-        public string VillageId { get; }
+        public EnterpriseCourierComponent(string villageId, Hero owner) { _owner = owner; }
         public override Hero PartyOwner { get { return _owner; } }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetOwner(Hero owner) { _owner = owner; }
@@ -154,8 +153,7 @@ namespace VillageEnterprise
     public sealed class EnterprisePatrolComponent : PartyComponent
     {
         readonly string _ownerHeroId;
-        public EnterprisePatrolComponent(string villageId, string ownerHeroId) { VillageId = villageId; _ownerHeroId = ownerHeroId; }
-        public string VillageId { get; }
+        public EnterprisePatrolComponent(string villageId, string ownerHeroId) { _ownerHeroId = ownerHeroId; }
         public override Hero PartyOwner { get { return Hero.Find(_ownerHeroId); } }
     }
 
@@ -194,7 +192,7 @@ namespace VillageEnterprise
             foreach (TroopRosterElement t in e.PatrolParty.MemberRoster.GetTroopRoster())
                 if (t.Character != troop && !t.Character.IsHero && t.Number > t.WoundedNumber) { int n = t.Number - t.WoundedNumber; e.PatrolParty.MemberRoster.AddToCounts(t.Character, -n); e.PatrolParty.MemberRoster.AddToCounts(troop, n); }
         }
-        /// <summary>Tops up the party's grain to three days of food from the village.</summary>
+        /// <summary>Tops up the party's grain to three days of food by adding the missing grain to its roster.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void EnsurePartySupplies(MobileParty party)
         {
