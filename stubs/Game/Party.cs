@@ -28,7 +28,7 @@ namespace TaleWorlds.CampaignSystem.Party
 
     public sealed class MobileParty
     {
-        public enum NavigationType { Default, Naval }
+        public enum NavigationType { Default }
         MobileParty(string id) { StringId = id; Party = new PartyBase(this); }
 
         public static IEnumerable<MobileParty> All { get { return Campaign.Current?.Parties.ToList() ?? new List<MobileParty>(); } }
