@@ -91,7 +91,7 @@ namespace DRADATO.VillageEnterprisePatch
                     args.MenuTitle = new TextObject("Manage Enterprise");
                     MBTextManager.SetTextVariable(variable, ManageSummary(), false);
                 }
-                else MBTextManager.SetTextVariable(variable, args.MenuTitle ?? new TextObject(initialText), false);
+                else MBTextManager.SetTextVariable(variable, new TextObject(initialText), false);
             };
         }
 

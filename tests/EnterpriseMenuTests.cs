@@ -71,7 +71,9 @@ namespace AlneFen.Tests
             World w = World.Start();
             w.EnterVillage();
             Assert.Equal("Start an enterprise here", Label("village_enterprise_option"));
-            Host.ChooseOption("village_enterprise_option"); Host.ChooseOption("buy_food");
+            Host.ChooseOption("village_enterprise_option");
+            Assert.Equal("Choose what kind of enterprise to found here for 5000 gold.", Host.MenuText);
+            Host.ChooseOption("buy_food");
             Assert.Equal("Grain (5000 gold)", Label("choose_grain"));
             Host.ChooseOption("choose_grain");
             Assert.Equal("Manage Enterprise", Host.MenuTitle);
