@@ -66,7 +66,7 @@ namespace DRADATO.VillageEnterprisePatch {
         /// multiplier, then rounds up. Example: wage 100, 10 troops, 2 free, multiplier 1.5 gives
         /// 100*0.8*1.5 = 120. A NaN multiplier or no troops gives 0.
         /// </summary>
-        internal static int CalculateWage(int nativeWage, int troops, int freeTroops, float multiplier) { if (troops <= 0 || nativeWage <= 0 || float.IsNaN(multiplier)) return 0; int paid = Math.Max(0, troops - Math.Max(0, Math.Min(500, freeTroops))); double cost = Math.Max(0, nativeWage) * ((double)paid / troops) * Math.Max(0, Math.Min(5f, multiplier)); return (int)Math.Min(2147483647.0, Math.Ceiling(cost)); }
+        internal static int CalculateWage(int nativeWage, int troops, int freeTroops, float multiplier) { if (troops <= 0 || nativeWage <= 0 || float.IsNaN(multiplier)) return 0; int paid = Math.Max(0, troops - Math.Max(0, Math.Min(500, freeTroops))); double cost = Math.Max(0, nativeWage) * ((double)paid / troops) * Math.Max(0, Math.Min(5f, multiplier)); return (int)Math.Min(int.MaxValue, Math.Ceiling(cost)); }
         /// <summary>
         /// Daily wage the patrol would cost after hiring one more troop. With no active patrol this
         /// is that troop's own wage; otherwise the troop is added to a clone of the roster and the

@@ -73,7 +73,7 @@ namespace DRADATO.VillageEnterprisePatch
         private static readonly Dictionary<string, string> SpriteOverrides =
             new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
-            { "charcoal", "Crafting\\crafting_materials_charcoal" },
+            { "charcoal", CharcoalSprite },
             { "ironIngot1", "Crafting\\crafting_materials_crudeiron" },
             { "ironIngot2", "Crafting\\crafting_materials_compositeiron" },
             { "ironIngot3", "Crafting\\crafting_materials_iron" },
