@@ -91,7 +91,7 @@ namespace DRADATO.VillageEnterprisePatch
         }
     }
 
-    [HarmonyPatch(typeof(global::TaleWorlds.CampaignSystem.CampaignBehaviors.PartiesSellPrisonerCampaignBehavior), "OnSettlementEntered")]
+    [HarmonyPatch(typeof(TaleWorlds.CampaignSystem.CampaignBehaviors.PartiesSellPrisonerCampaignBehavior), "OnSettlementEntered")]
     internal static class PatrolNativeRansomPatch
     {
         private static bool Prefix(MobileParty mobileParty)
@@ -101,7 +101,7 @@ namespace DRADATO.VillageEnterprisePatch
         }
     }
 
-    [HarmonyPatch(typeof(global::TaleWorlds.CampaignSystem.CampaignBehaviors.PartyUpgraderCampaignBehavior), "UpgradeReadyTroops")]
+    [HarmonyPatch(typeof(TaleWorlds.CampaignSystem.CampaignBehaviors.PartyUpgraderCampaignBehavior), "UpgradeReadyTroops")]
     internal static class PatrolNativeUpgradePatch
     {
         private static bool Prefix(PartyBase party)
@@ -131,7 +131,7 @@ namespace DRADATO.VillageEnterprisePatch
                 enterprise.Get<int>("Level") * 5;
             var option = Bridge.Config;
             __state = upkeep * Bridge.Get<float>(option, "PatrolDailyCostPerTroop") *
-                global::System.Math.Max(0f, Bridge.Get<float>(option, "PatrolCostMultiplier"));
+                System.Math.Max(0f, Bridge.Get<float>(option, "PatrolCostMultiplier"));
         }
 
         /// <summary>
@@ -148,7 +148,7 @@ namespace DRADATO.VillageEnterprisePatch
                 !Bridge.Get<bool>(Bridge.Config, "EnableVillagePatrol")) return;
             enterprise.Set(
                 "AccruedOperatingCosts",
-                global::System.Math.Max(
+                System.Math.Max(
                     0f,
                     enterprise.Get<float>("AccruedOperatingCosts") - __state));
         }

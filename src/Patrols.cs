@@ -261,7 +261,7 @@ namespace DRADATO.VillageEnterprisePatch {
         /// Calls the external helper by reflection on every call; a result that is not a
         /// CharacterObject becomes null.
         /// </summary>
-        private static CharacterObject RecruitType(Ent e){return ((MethodInfo)DependencyMethod("PatrolPartyHelper","GetPatrolTroopForEnterpriseLevel")).Invoke(null,new object[]{e.Raw,Bridge.Config})as CharacterObject;}
+        private static CharacterObject RecruitType(Ent e){return DependencyMethod("PatrolPartyHelper","GetPatrolTroopForEnterpriseLevel").Invoke(null,new object[]{e.Raw,Bridge.Config})as CharacterObject;}
         /// <summary>
         /// Hires up to min(missing, max(5, Target/5)) troops per call. Example: target 28 with 10
         /// men gives 18 missing and a limit of 5. Each hire needs the reserve to cover its cost

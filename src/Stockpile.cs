@@ -47,7 +47,7 @@ namespace DRADATO.VillageEnterprisePatch
         /// Warehouse and cargo share one ceiling, and the result never drops below zero; for
         /// example, 9,000 stored plus 800 in transit leaves 199.
         /// </summary>
-        internal static int Free(Ent e) => (int)Math.Max(0L, Capacity - Count(e) - Cargo(e));
+        internal static int Free(Ent e) => Math.Max(0, Capacity - Count(e) - Cargo(e));
 
         internal static void Hourly(Ent e)
         {
