@@ -129,9 +129,9 @@ namespace DRADATO.VillageEnterprisePatch
             var enterprise = new Ent(e);
             int upkeep = 8 + (int)(enterprise.Get<float>("LocalSecurity") / 3f) +
                 enterprise.Get<int>("Level") * 5;
-            var option = Bridge.Config;
-            __state = upkeep * Bridge.Get<float>(option, "PatrolDailyCostPerTroop") *
-                System.Math.Max(0f, Bridge.Get<float>(option, "PatrolCostMultiplier"));
+            var config = Bridge.Config;
+            __state = upkeep * Bridge.Get<float>(config, "PatrolDailyCostPerTroop") *
+                System.Math.Max(0f, Bridge.Get<float>(config, "PatrolCostMultiplier"));
         }
 
         /// <summary>
